@@ -451,6 +451,7 @@ namespace WelveNor
             grpAction.Controls.Add(rtbLog);
             contentPanel.Controls.Add(grpAction);
             grpAction.BringToFront();
+            grpSketchUp.SendToBack();
         }
 
         private void ApplyStyling()
