@@ -1,10 +1,17 @@
 #!/usr/bin/env bash
-# Builds the updater and starts it from run/ (under Mono, C:\Users\Public\... and ProgramFiles resolve there).
+# Builds the updater and the plugin server's stand-in, serves run/packages/ on 127.0.0.1:${STORAGE_PORT:-8765},
+# points the updater at it and starts it from run/ (under Mono, C:\Users\Public\... and ProgramFiles resolve there).
 # ./start.sh            normal mode: the window opens and checks versions
 # ./start.sh --startup  silent mode, as the Run key starts it
 set -e
 cd "$(dirname "$0")"
 dotnet build src -nologo -v q
-mkdir -p run
+dotnet build stubs/StorageServer -nologo -v q
+mkdir -p run/packages
 cd run
-exec mono ../src/bin/Debug/net48/MelteZo.exe "$@"
+port=${STORAGE_PORT:-8765}
+mono ../stubs/StorageServer/bin/Debug/net48/StorageServer.exe packages "$port" &
+trap 'kill $!' EXIT
+sleep 1
+export R2_PUBLIC_BASE=http://127.0.0.1:$port R2_MANIFEST_URL=http://127.0.0.1:$port/manifest.json
+mono ../src/bin/Debug/net48/MelteZo.exe "$@"

@@ -26,8 +26,8 @@ namespace WelveNor
         private const string PUBLIC_SETTINGS_DIR = "C:\\Users\\Public\\MN_Class\\Settings";
         private const string LOG_SEPARATOR = "======================================================================";
 
-        private static readonly string R2_PUBLIC_BASE = DecryptEndpoint("", 90);
-        private static readonly string R2_MANIFEST_URL = DecryptEndpoint("", 90);
+        private static readonly string R2_PUBLIC_BASE = Environment.GetEnvironmentVariable("R2_PUBLIC_BASE") ?? DecryptEndpoint("", 90);
+        private static readonly string R2_MANIFEST_URL = Environment.GetEnvironmentVariable("R2_MANIFEST_URL") ?? DecryptEndpoint("", 90);
 
         private Panel pnlHeader;
         private Label lblAppTitle;
@@ -1723,7 +1723,7 @@ namespace WelveNor
             try
             {
                 string content = File.ReadAllText(installerPath, Encoding.UTF8);
-                if (content.Contains("FileUtils.rm_rf(File.join(cache_dir, f))"))
+                if (content.Contains("FileUtils.rm_rf(File.join(cache_dir, f))") && !content.Contains("# FileUtils.rm_rf(File.join(cache_dir, f))"))
                 {
                     string patched = content.Replace("FileUtils.rm_rf(File.join(cache_dir, f))", "# FileUtils.rm_rf(File.join(cache_dir, f))");
                     File.WriteAllText(installerPath, patched, Encoding.UTF8);

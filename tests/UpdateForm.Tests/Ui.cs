@@ -1,7 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using WelveNor;
@@ -11,16 +14,65 @@ using Xunit;
 
 namespace UpdateForm.Tests
 {
+    /// <summary>Every test class that drives the window joins this collection; it stops the server at the end.</summary>
+    [CollectionDefinition("window")]
+    public class WindowCollection : ICollectionFixture<WindowCollection.Server>
+    {
+        public class Server : IDisposable
+        {
+            public void Dispose()
+            {
+                Ui.StopServer();
+            }
+        }
+    }
+
     /// <summary>Runs the program's window in a temp home, working folder and registry, and drives it.</summary>
     public static class Ui
     {
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "meltezo-tests-" + Process.GetCurrentProcess().Id);
         public static string AppData { get { return Path.Combine(Root, "home", ".config"); } }
 
+        public static string Packages { get { return Path.Combine(Root, "packages"); } }
+        static readonly int Port = FreePort();
+        static Process server;
+
         static Ui()
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", AppData);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "home", ".local", "share"));
+            Environment.SetEnvironmentVariable("R2_PUBLIC_BASE", "http://127.0.0.1:" + Port);
+            Environment.SetEnvironmentVariable("R2_MANIFEST_URL", "http://127.0.0.1:" + Port + "/manifest.json");
+        }
+
+        /// <summary>Starts the plugin server's stand-in on <see cref="Packages"/> and waits until it answers.</summary>
+        public static void StartServer()
+        {
+            if (server != null) return;
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StorageServer.exe");
+            server = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\" {2}", exe, Packages, Port)) { UseShellExecute = false });
+            Pump(() =>
+            {
+                try { using (var client = new WebClient()) client.DownloadString(Environment.GetEnvironmentVariable("R2_MANIFEST_URL")); return true; }
+                catch (WebException) { return false; }
+            });
+        }
+
+        public static void StopServer()
+        {
+            if (server == null) return;
+            server.Kill();
+            server.WaitForExit();
+            server = null;
+        }
+
+        static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         /// <summary>A new working folder and ApplicationData, and no settings in the registry.</summary>
@@ -29,7 +81,9 @@ namespace UpdateForm.Tests
             string run = Path.Combine(Root, "run");
             if (Directory.Exists(Root)) Directory.Delete(Root, true);
             Directory.CreateDirectory(run);
+            Directory.CreateDirectory(Packages);
             Directory.SetCurrentDirectory(run);
+            StartServer();
             Registry.CurrentUser.DeleteSubKeyTree("Software\\MelteZo", false);
             Registry.CurrentUser.DeleteSubKeyTree("Software\\Microsoft", false);
         }
@@ -39,6 +93,66 @@ namespace UpdateForm.Tests
             string dir = Path.Combine(AppData, "SketchUp", "SketchUp " + year, "SketchUp", "Plugins");
             Directory.CreateDirectory(dir);
             return dir;
+        }
+
+        public static string Write(string path, string content)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, content);
+            return path;
+        }
+
+        /// <summary>A package on the server: entries given as path, content pairs, padded past the 50,000 bytes
+        /// that an update accepts unless <paramref name="small"/>.</summary>
+        public static void Package(string name, bool small, params string[] entries)
+        {
+            using (ZipArchive zip = ZipFile.Open(Path.Combine(Packages, name), ZipArchiveMode.Create))
+            {
+                for (int i = 0; i < entries.Length; i += 2)
+                {
+                    using (var writer = new StreamWriter(zip.CreateEntry(entries[i]).Open())) writer.Write(entries[i + 1]);
+                }
+                if (small) return;
+                byte[] padding = new byte[60000];
+                new Random(1).NextBytes(padding);
+                using (Stream stream = zip.CreateEntry("padding.bin", CompressionLevel.NoCompression).Open()) stream.Write(padding, 0, padding.Length);
+            }
+        }
+
+        /// <summary>Clicks "Kiểm Tra Lại" and waits for the check to end.</summary>
+        public static void Check(WelveNor.UpdateForm form)
+        {
+            Button check = Find<Button>(form, "🔍");
+            check.PerformClick();
+            Pump(() => check.Enabled);
+        }
+
+        public static string Log(Control form)
+        {
+            return Find<RichTextBox>(form).Text;
+        }
+
+        /// <summary>Starts the form hidden as Program does for --startup, with a short wait before its check.</summary>
+        public static WelveNor.UpdateForm Silent()
+        {
+            var form = new WelveNor.UpdateForm(true, 300);
+            form.FormClosed += (s, e) => Application.ExitThread();
+            form.Show();
+            return form;
+        }
+
+        /// <summary>Runs the message loop as Program does in silent mode; false if the program had not ended it
+        /// after <paramref name="timeoutMs"/>.</summary>
+        public static bool RunUntilExit(int timeoutMs = 20000)
+        {
+            bool ended = true;
+            using (var guard = new Timer { Interval = timeoutMs })
+            {
+                guard.Tick += (s, e) => { ended = false; guard.Stop(); Application.ExitThread(); };
+                guard.Start();
+                Application.Run();
+            }
+            return ended;
         }
 
         /// <summary>Opens the window as Program does in normal mode and waits for its first check.</summary>

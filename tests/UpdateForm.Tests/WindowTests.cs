@@ -7,6 +7,7 @@ using Xunit;
 
 namespace UpdateForm.Tests
 {
+    [Collection("window")]
     public class WindowTests
     {
         [Fact]
