@@ -44,20 +44,6 @@ namespace UpdateForm.Tests
             Ui.StartServer();
         }
     
-        /// <summary>Leaves only the named plugins checked, then starts the update and confirms it.</summary>
-        static void Update(WelveNor.UpdateForm form, params string[] plugins)
-        {
-            foreach (ListViewItem item in Ui.Find<ListView>(form).Items)
-            {
-                item.Checked = plugins.Any(p => item.Text.StartsWith(p));
-            }
-            Ui.Answer("Yes");
-            Ui.Find<Button>(form, "🚀").PerformClick();
-            Timer done = Ui.Answer("OK");
-            Ui.Pump(() => !done.Enabled);
-            Ui.Check(form);
-        }
-
         [Fact]
         public void UpdatesTheChosenPluginsAndKeepsTheUserSettings()
         {
@@ -83,7 +69,7 @@ namespace UpdateForm.Tests
                 "mn_class/data/installer.rb", "FileUtils.rm_rf(File.join(cache_dir, f))");
             using (var form = Ui.Open())
             {
-                Update(form, "MN Design", "MN Gcode", "MN Class");
+                Ui.Update(form, "MN Design", "MN Gcode", "MN Class");
 
                 Assert.Contains("CẬP NHẬT HOÀN TẤT 100%", Ui.Log(form));
                 Assert.False(File.Exists(Path.Combine(plugins, "mn_class_design.rb")));
@@ -108,7 +94,7 @@ namespace UpdateForm.Tests
             Ui.Package("MN_Design_0.4.0.rbz", true, "mn_design.rb", "VERSION = '0.4.0'");
             using (var form = Ui.Open())
             {
-                Update(form, "MN Design");
+                Ui.Update(form, "MN Design");
                 Assert.Contains("LỖI CẬP NHẬT: Tệp tải về MN_Design_0.4.0.rbz không hợp lệ", Ui.Log(form));
                 Assert.False(File.Exists(Path.Combine(plugins, "mn_design.rb")));
             }

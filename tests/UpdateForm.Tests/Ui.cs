@@ -30,7 +30,7 @@ namespace UpdateForm.Tests
     /// <summary>Runs the program's window in a temp home, working folder and registry, and drives it.</summary>
     public static class Ui
     {
-        public static readonly string Root = Path.Combine(Path.GetTempPath(), "meltezo-tests-" + Process.GetCurrentProcess().Id);
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "meltezo-tests");
         public static string AppData { get { return Path.Combine(Root, "home", ".config"); } }
 
         public static string Packages { get { return Path.Combine(Root, "packages"); } }
@@ -95,6 +95,20 @@ namespace UpdateForm.Tests
             return dir;
         }
 
+        /// <summary>Builds the SketchUp stand-in where the program looks for that year's SketchUp.exe.</summary>
+        public static void SketchUp(string year)
+        {
+            string exe = Path.Combine("SketchUp", "SketchUp " + year, "SketchUp.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(exe));
+            string source = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/sketchup.c"));
+            Process.Start(new ProcessStartInfo("cc", string.Format("-o \"{0}\" \"{1}\"", exe, source)) { UseShellExecute = false }).WaitForExit();
+        }
+
+        public static Process[] RunningSketchUps()
+        {
+            return Process.GetProcessesByName("SketchUp");
+        }
+
         public static string Write(string path, string content)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -117,6 +131,20 @@ namespace UpdateForm.Tests
                 new Random(1).NextBytes(padding);
                 using (Stream stream = zip.CreateEntry("padding.bin", CompressionLevel.NoCompression).Open()) stream.Write(padding, 0, padding.Length);
             }
+        }
+
+        /// <summary>Leaves only the named plugins checked, then starts the update and confirms it.</summary>
+        public static void Update(WelveNor.UpdateForm form, params string[] plugins)
+        {
+            foreach (ListViewItem item in Find<ListView>(form).Items)
+            {
+                item.Checked = plugins.Any(p => item.Text.StartsWith(p));
+            }
+            Answer("Yes");
+            Find<Button>(form, "🚀").PerformClick();
+            Timer done = Answer("OK");
+            Pump(() => !done.Enabled);
+            Check(form);
         }
 
         /// <summary>Clicks "Kiểm Tra Lại" and waits for the check to end.</summary>
