@@ -128,7 +128,7 @@ namespace UpdateForm.Tests
             Ui.Package("MN_Design_0.4.0.rbz", true);
             using (Ui.Silent())
             {
-                Assert.True(Ui.RunUntilExit());
+                Assert.True(Ui.EndsByItself(Application.Run));
                 Assert.True(WelveNor.UpdateForm.HasAlreadyCheckedCurrentBootSession());
             }
         }

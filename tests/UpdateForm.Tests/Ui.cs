@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using WelveNor;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -109,11 +108,10 @@ namespace UpdateForm.Tests
             return Process.GetProcessesByName("SketchUp");
         }
 
-        public static string Write(string path, string content)
+        public static void Write(string path, string content)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, content);
-            return path;
         }
 
         /// <summary>A package on the server: entries given as path, content pairs, padded past the 50,000 bytes
@@ -169,16 +167,16 @@ namespace UpdateForm.Tests
             return form;
         }
 
-        /// <summary>Runs the message loop as Program does in silent mode; false if the program had not ended it
-        /// after <paramref name="timeoutMs"/>.</summary>
-        public static bool RunUntilExit(int timeoutMs = 20000)
+        /// <summary>Runs <paramref name="run"/> (a message loop, or Program.Main); false if it had not ended by
+        /// itself after <paramref name="timeoutMs"/>, when the loop is ended for it.</summary>
+        public static bool EndsByItself(Action run, int timeoutMs = 20000)
         {
             bool ended = true;
             using (var guard = new Timer { Interval = timeoutMs })
             {
                 guard.Tick += (s, e) => { ended = false; guard.Stop(); Application.ExitThread(); };
                 guard.Start();
-                Application.Run();
+                run();
             }
             return ended;
         }

@@ -115,18 +115,17 @@ namespace UpdateForm.Tests
         [Fact]
         public void SilentStartDoesNothingWhenOffOrAlreadyCheckedThisBoot()
         {
+            // Program.Main returns at once; a silent start would wait at least a second before its check.
             Ui.Reset();
             WelveNor.UpdateForm.MarkCurrentBootSessionChecked();
-            Program.Main(new[] { "--startup" });
-            Assert.Empty(Application.OpenForms);
+            Assert.True(Ui.EndsByItself(() => Program.Main(new[] { "--startup" }), 800));
 
             Ui.Reset();
             using (var form = Ui.Open())
             {
                 Ui.Find<CheckBox>(form, "Khởi động").Checked = false;
             }
-            Program.Main(new[] { "--startup" });
-            Assert.Empty(Application.OpenForms);
+            Assert.True(Ui.EndsByItself(() => Program.Main(new[] { "--startup" }), 800));
         }
     }
 }
