@@ -27,6 +27,7 @@ namespace WelveNor
             form.FormClosed += (s, e) => Application.ExitThread();
             form.Show();
             Application.Run();
+            form.Close();
         }
     }
 }
