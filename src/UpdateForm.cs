@@ -1045,6 +1045,7 @@ namespace WelveNor
             btnBrowseSu.Enabled = false;
             btnOpenSketchUp.Enabled = false;
             progressBar.Value = 0;
+            string backupDir = Path.Combine(Path.GetTempPath(), "mn_backup_" + DateTime.Now.ToString("yyyyMMdd_HHmmss"));
 
             new Thread(() =>
             {
@@ -1059,7 +1060,6 @@ namespace WelveNor
                     CloseRunningSketchUp(su.Year);
                     Invoke(new Action(() => progressBar.Value = 25));
 
-                    string backupDir = Path.Combine(Path.GetTempPath(), "mn_backup_" + DateTime.Now.ToString("yyyyMMdd_HHmmss"));
                     BackupUserSettings(su.PluginsDir, backupDir);
 
                     int total = toUpdate.Count;
@@ -1070,7 +1070,6 @@ namespace WelveNor
                         Invoke(new Action(() => progressBar.Value = baseProgress));
 
                         Log(string.Format("\n--- [{0}/{1}] ĐANG XỬ LÝ: {2} ---", i + 1, total, plugin.Name), Color.FromArgb(251, 191, 36));
-                        DeleteOldPluginFiles(su.PluginsDir, plugin);
 
                         string tempFile = Path.Combine(Path.GetTempPath(), plugin.FileName);
                         if (File.Exists(tempFile))
@@ -1094,6 +1093,7 @@ namespace WelveNor
                         }
 
                         Log(string.Format("Tải hoàn tất gói cài đặt ({0:0.0} MB).", downloaded.Length / 1048576.0), Color.FromArgb(74, 222, 128));
+                        DeleteOldPluginFiles(su.PluginsDir, plugin);
                         Log(string.Format("Đang cài đặt vào {0}...", su.PluginsDir));
                         ExtractRbzToPlugins(tempFile, su.PluginsDir);
                         Log(string.Format("Cài đặt thành công: {0} v{1}", plugin.Name, plugin.ServerVersion), Color.FromArgb(74, 222, 128));
@@ -1138,6 +1138,7 @@ namespace WelveNor
                 }
                 catch (Exception ex)
                 {
+                    RestoreUserSettings(backupDir, su.PluginsDir);
                     Invoke(new Action(() =>
                     {
                         isUpdating = false;

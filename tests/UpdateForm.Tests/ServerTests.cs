@@ -86,17 +86,20 @@ namespace UpdateForm.Tests
         }
 
         [Fact]
-        public void RefusesAPackageUnder50000Bytes()
+        public void RefusesAPackageUnder50000BytesAndKeepsTheOldPluginAndSettings()
         {
             Ui.Reset();
             string plugins = Ui.Plugins("2024");
-            Ui.Write(Path.Combine(plugins, "mn_design.rb"), "VERSION = '0.3.0'");
-            Ui.Package("MN_Design_0.4.0.rbz", true, "mn_design.rb", "VERSION = '0.4.0'");
+            Ui.Write(Path.Combine(plugins, "mn_class", "account.json"), "{\"mine\":1}");
+            Ui.Write(Path.Combine(plugins, "mn_checkdoor.rb"), "VERSION = '1.0.0'");
+            Ui.Package("MN_Class_1.2.0.rbz", false, "mn_class.rb", "VERSION = '1.2.0'", "mn_class/account.json", "{}");
+            Ui.Package("MN_CheckDoor_1.1.0.rbz", true, "mn_checkdoor.rb", "VERSION = '1.1.0'");
             using (var form = Ui.Open())
             {
-                Ui.Update(form, "MN Design");
-                Assert.Contains("LỖI CẬP NHẬT: Tệp tải về MN_Design_0.4.0.rbz không hợp lệ", Ui.Log(form));
-                Assert.False(File.Exists(Path.Combine(plugins, "mn_design.rb")));
+                Ui.Update(form, "MN Class", "MN Check");
+                Assert.Contains("LỖI CẬP NHẬT: Tệp tải về MN_CheckDoor_1.1.0.rbz không hợp lệ", Ui.Log(form));
+                Assert.Equal("VERSION = '1.0.0'", File.ReadAllText(Path.Combine(plugins, "mn_checkdoor.rb")));
+                Assert.Equal("{\"mine\":1}", File.ReadAllText(Path.Combine(plugins, "mn_class", "account.json")));
             }
         }
     
