@@ -412,6 +412,10 @@ namespace WelveNor
             chkForceReinstall.CheckedChanged += (s, e) =>
             {
                 SetForceReinstallEnabled(chkForceReinstall.Checked);
+                foreach (ListViewItem item in lvPlugins.Items)
+                {
+                    if (!((PluginMeta)item.Tag).HasUpdate) item.Checked = chkForceReinstall.Checked;
+                }
                 UpdateButtonState();
             };
 
@@ -700,11 +704,17 @@ namespace WelveNor
                 }
                 catch (Exception ex)
                 {
-                    Invoke(new Action(() =>
+                    try
                     {
-                        Log("Lỗi kiểm tra phiên bản: " + ex.Message, Color.Red);
-                        btnCheck.Enabled = true;
-                    }));
+                        Invoke(new Action(() =>
+                        {
+                            Log("Lỗi kiểm tra phiên bản: " + ex.Message, Color.Red);
+                            btnCheck.Enabled = true;
+                        }));
+                    }
+                    catch
+                    {
+                    }
                 }
             }) { IsBackground = true }.Start();
         }
@@ -784,6 +794,7 @@ namespace WelveNor
                     {
                         bestVersion = version;
                         bestFile = fileName;
+                        bestSize = 0L;
                         Dictionary<string, object> info = entry.Value as Dictionary<string, object>;
                         if (info != null && info.ContainsKey("size"))
                         {
@@ -923,11 +934,11 @@ namespace WelveNor
                     {
                         item.Checked = true;
                         item.ForeColor = Color.FromArgb(185, 28, 28);
-                        updateCount++;
+                        if (plugin.IsInstalled) updateCount++;
                     }
                     else
                     {
-                        item.Checked = false;
+                        item.Checked = chkForceReinstall.Checked;
                         item.ForeColor = Color.FromArgb(22, 101, 52);
                     }
                     lvPlugins.Items.Add(item);

@@ -34,7 +34,7 @@ namespace UpdateForm.Tests
                 Assert.Equal(new[] { "0.5.1", "0.5.1", "0.0 MB", "✅ ĐÃ MỚI NHẤT" }, Row(list, 1));
                 Assert.Equal(new[] { "Chưa cài đặt", "1.2", "0.0 MB", "Chưa cài đặt" }, Row(list, 2));
                 Assert.Equal(new[] { "2.0", "1.0.5", "0.0 MB", "✅ ĐÃ MỚI NHẤT" }, Row(list, 3));
-                Assert.Equal("⚡ THÔNG BÁO: Phát hiện 2 plugin có phiên bản mới tại SketchUp 2024! Sẵn sàng cập nhật.", Ui.Find<Label>(form, "⚡ THÔNG BÁO").Text);
+                Assert.Equal("⚡ THÔNG BÁO: Phát hiện 1 plugin có phiên bản mới tại SketchUp 2024! Sẵn sàng cập nhật.", Ui.Find<Label>(form, "⚡ THÔNG BÁO").Text);
 
                 Ui.StopServer();
                 Ui.Check(form);
