@@ -1,9 +1,4 @@
 using System.Collections.Generic;
-using System.Windows.Forms;
-using System.Drawing.Imaging;
-using System.IO.Compression;
-using System.Web.Script.Serialization;
-
 
 namespace WelveNor
 {

@@ -1,9 +1,3 @@
-using System.Windows.Forms;
-using System.Drawing.Imaging;
-using System.IO.Compression;
-using System.Web.Script.Serialization;
-
-
 namespace WelveNor
 {
     public class SketchUpInstall
