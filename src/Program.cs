@@ -13,7 +13,7 @@ namespace WelveNor
             if (startup)
             {
                 if (!UpdateForm.IsWindowsStartupEnabledStatic() || UpdateForm.HasAlreadyCheckedCurrentBootSession()) return;
-                delayMs = (int)Math.Max(1000L, 900000L - UpdateForm.GetSystemUptimeMs());
+                delayMs = (int)Math.Max(1000L, UpdateForm.STARTUP_DELAY_15_MIN_MS - UpdateForm.GetSystemUptimeMs());
             }
 
             Application.EnableVisualStyles();

@@ -20,7 +20,7 @@ namespace WelveNor
         private const string RUN_REGISTRY_KEY = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
         private const string APP_REGISTRY_KEY = "Software\\MelteZo";
         private const string STARTUP_VALUE_NAME = "MelteZo";
-        private const long STARTUP_DELAY_15_MIN_MS = 900000L;
+        internal const long STARTUP_DELAY_15_MIN_MS = 900000L;
 
         private const string USER_AGENT = "Mozilla/5.0 (Windows NT 10.0; Win64; x64) WelveNor/1.0";
         private const string PUBLIC_SETTINGS_DIR = "C:\\Users\\Public\\MN_Class\\Settings";
