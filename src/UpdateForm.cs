@@ -511,15 +511,13 @@ namespace WelveNor
                     if (Directory.Exists(pluginsDir))
                     {
                         string year = versionDir.Name.Replace("SketchUp", "").Trim();
-                        string exePath = FindSketchUpExe(year);
-                        bool hasInstalled = CheckIfAnyBrireRioInstalled(pluginsDir);
                         suInstallations.Add(new SketchUpInstall
                         {
                             Name = versionDir.Name,
                             Year = year,
                             PluginsDir = pluginsDir,
-                            ExePath = exePath,
-                            HasBrireRioInstalled = hasInstalled
+                            ExePath = FindSketchUpExe(year),
+                            HasBrireRioInstalled = CheckIfAnyBrireRioInstalled(pluginsDir)
                         });
                     }
                 }
@@ -1349,10 +1347,9 @@ namespace WelveNor
 
                 client.DownloadProgressChanged += (s, e) =>
                 {
-                    int pct = e.ProgressPercentage;
                     Invoke(new Action(() =>
                     {
-                        lblProgressStatus.Text = string.Format("Đang tải: {0}% ({1:0.0}/{2:0.0} MB)", pct, e.BytesReceived / 1048576.0, e.TotalBytesToReceive / 1048576.0);
+                        lblProgressStatus.Text = string.Format("Đang tải: {0}% ({1:0.0}/{2:0.0} MB)", e.ProgressPercentage, e.BytesReceived / 1048576.0, e.TotalBytesToReceive / 1048576.0);
                     }));
                 };
                 client.DownloadFileCompleted += (s, e) =>
